@@ -423,8 +423,8 @@ public partial class DetailViewModel : ObservableObject
         {
             switch (job.State)
             {
-                case Heirloom.Core.Jobs.JobState.Pending:
-                    // Pending with a pause request is shown as paused rather than as waiting in
+                case Heirloom.Core.Jobs.JobState.Waiting:
+                    // Waiting with a pause request is shown as paused rather than as waiting in
                     // line.
                     HandwritingStatus = job.PauseRequested ? "Paused" : "Waiting for the current job to finish…";
                     break;
@@ -435,8 +435,8 @@ public partial class DetailViewModel : ObservableObject
                     HandwritingStatus = job.Message;
                     HandwritingFraction = job.Fraction;
                     break;
-                case Heirloom.Core.Jobs.JobState.Succeeded:
-                    // A job can reach Succeeded and still carry an error, so the error decides
+                case Heirloom.Core.Jobs.JobState.Finished:
+                    // A job can reach Finished and still carry an error, so the error decides
                     // whether the run counts as failed.
                     FinishHandwriting(job.Error is null
                         ? (Uncertain.Count == 0
