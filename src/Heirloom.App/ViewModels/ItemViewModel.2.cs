@@ -44,6 +44,23 @@ public partial class ItemViewModel : ObservableObject
         Refresh(model);
     }
 
+    /// <summary>Takes a fresh copy of the model and its fields, and has the thumbnail read again.</summary>
+    public void Refresh(ArchiveItem model)
+    {
+        Model = model;
+        Title = model.Title;
+        FileName = model.FileName;
+        Kind = model.Kind;
+        OcrStatus = model.OcrStatus;
+        Favorite = model.Favorite;
+        HasLink = model.LinkedItemId is not null;
+        OnPropertyChanged(nameof(Thumbnail));
+        OnPropertyChanged(nameof(HasThumbnail));
+    }
+
+    /// <summary>The book dialog shows the card through a check box's Content.</summary>
+    public override string ToString() => DisplayTitle;
+
     public void SetFacts(IReadOnlyList<ItemDate> dates, IReadOnlyList<Person> people)
     {
         // At most two dates and three people are shown; for example, five people give only the
