@@ -155,6 +155,8 @@ public sealed partial class ArchiveCatalog : IDisposable
 
     public bool HasPath(string path) => Scalar("SELECT 1 FROM items WHERE path = $1", path) is not null;
 
+    public ArchiveItem? GetItemByPath(string path) => Items("WHERE path = $1", path).FirstOrDefault();
+
     /// <summary>True for a path whose scan was removed from the library, so a folder import skips it.</summary>
     public bool WasRemoved(string path) => Scalar("SELECT 1 FROM removed_paths WHERE path = $1", path) is not null;
 

@@ -86,7 +86,7 @@ public sealed class FolderWatcher
     {
         try
         {
-            var item = _catalog.AllItems().FirstOrDefault(i => i.Path == oldPath);
+            var item = _catalog.GetItemByPath(oldPath);
             if (item is null) { _ = ArriveAsync(newPath); return; }
             _catalog.RepointItems([(item.Id, newPath)]);
             ItemUpdated?.Invoke(item.Id);
