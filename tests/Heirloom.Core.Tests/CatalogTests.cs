@@ -101,11 +101,15 @@ public class CatalogTests
         d.Catalog.SaveUncertain(id, "[]");
         d.Catalog.SaveCorrectedText(id, "Dearest Anna");
         var t = d.Catalog.GetTranscription(id)!;
-        Assert.Equal(("Dearest Anna", "Dear Anna", "user", true), (t.Text, t.RawText, t.Engine, t.Corrected));
+        Assert.Equal(("Dearest Anna", "Dear Anna", "handwriting-gemma", true), (t.Text, t.RawText, t.Engine, t.Corrected));
+        var typed = d.AddItem("typed.jpg");
+        d.Catalog.SaveCorrectedText(typed, "Typed");
+        Assert.Equal("user", d.Catalog.GetTranscription(typed)!.Engine);
 
-        d.Catalog.SaveRecognizedText(id, t.RawText, "windows-ocr", t.Confidence);
+        // As DetailViewModel.RevertText does: the reading's own engine is written back.
+        d.Catalog.SaveRecognizedText(id, t.RawText, t.Engine, t.Confidence);
         t = d.Catalog.GetTranscription(id)!;
-        Assert.Equal(("Dear Anna", "Dear Anna", false), (t.Text, t.RawText, t.Corrected));
+        Assert.Equal(("Dear Anna", "Dear Anna", "handwriting-gemma", false, "[]"), (t.Text, t.RawText, t.Engine, t.Corrected, t.UncertainJson));
     }
 
     [Fact]
@@ -114,19 +118,27 @@ public class CatalogTests
         using var d = new TestData();
         var a = d.AddItem("a.jpg");
         var b = d.AddItem("b.jpg");
+        var x = d.AddItem("x.jpg");
         d.Catalog.LinkItems(a, b);
         Assert.Equal((b, a), (d.Catalog.GetItem(a)!.LinkedItemId, d.Catalog.GetItem(b)!.LinkedItemId));
         d.Catalog.UnlinkItem(b);
         Assert.Null(d.Catalog.GetItem(a)!.LinkedItemId);
         Assert.Null(d.Catalog.GetItem(b)!.LinkedItemId);
+
+        // Linking again leaves no old partner pointing back.
+        d.Catalog.LinkItems(a, b);
+        d.Catalog.LinkItems(a, x);
+        Assert.Equal((x, null, a), (d.Catalog.GetItem(a)!.LinkedItemId, d.Catalog.GetItem(b)!.LinkedItemId, d.Catalog.GetItem(x)!.LinkedItemId));
+        d.Catalog.UnlinkItem(a);
+        Assert.Null(d.Catalog.GetItem(x)!.LinkedItemId);
     }
 
     [Fact]
     public void RemovedScansComeBackWithAllTheyHad_AndTheirPathsAreRemembered()
     {
         using var d = new TestData();
-        var id = d.AddItem("a.jpg", title: "Letter from Anna");
         var other = d.AddItem("b.jpg");
+        var id = d.AddItem("a.jpg", title: "Letter from Anna");
         d.Catalog.SaveRecognizedText(id, "Dear Nils, 2 May 1931", "windows-ocr", 0.9);
         d.Catalog.SaveCorrectedText(id, "Dear Nils, 2 May 1931.");
         d.Catalog.SaveTranslation(new Translation { ItemId = id, Text = "t", LanguageName = "Swedish", SourceText = "s" });
@@ -140,6 +152,9 @@ public class CatalogTests
         Assert.True(d.Catalog.WasRemoved(path));
         Assert.Empty(d.Catalog.Search("Nils", 10));
         d.Catalog.DeletePerson(d.Catalog.EnsurePerson("Nils"));
+        // A date and a scan added since don't take the removed ones' ids.
+        d.Catalog.AddDate(other, "1940", "1940", false);
+        d.AddItem("c.jpg");
 
         Assert.Equal([id], d.Catalog.RestoreRemovedItems(removed));
         Assert.False(d.Catalog.WasRemoved(path));

@@ -65,12 +65,13 @@ public class ImportTests
         Assert.Equal("fake", d.Catalog.GetTranscription(id)!.Engine);
         Assert.Contains(d.Catalog.DatesForItem(id), x => x.Value == "1931-05-02");
 
+        d.Catalog.SaveUncertain(id, "[]");
         engine.Text = "Dear Ada, again";
         await pipeline.RecognizeOneAsync(id, default, false);
         Assert.Equal("Dear Ada, written 2 May 1931", d.Catalog.GetTranscription(id)!.Text);
         pipeline.Enqueue(id, retranscribe: true);
         Assert.True(await recognized.WaitAsync(10_000));
-        Assert.Equal("Dear Ada, again", d.Catalog.GetTranscription(id)!.Text);
+        Assert.Equal(("Dear Ada, again", null), (d.Catalog.GetTranscription(id)!.Text, d.Catalog.GetTranscription(id)!.UncertainJson));
 
         d.Catalog.SaveCorrectedText(id, "Dear Ada (typed)");
         await pipeline.RecognizeOneAsync(id, default, true);

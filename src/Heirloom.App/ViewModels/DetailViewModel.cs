@@ -359,6 +359,7 @@ public partial class DetailViewModel : ObservableObject
         Text = RawText;
         AppServices.Catalog.SaveRecognizedText(Id, RawText,
             _engineRaw is { Length: > 0 } e && e != "user" ? e : "windows-ocr", Confidence);
+        AppServices.Catalog.ReplaceExtractedDates(Id, Heirloom.Core.Import.DateExtractor.Extract(RawText, Id));
         Load();
     }
 

@@ -30,7 +30,7 @@ public sealed partial class ArchiveCatalog : IDisposable
         _db.Open();
         Exec("""
             PRAGMA journal_mode=WAL;
-            CREATE TABLE IF NOT EXISTS items(id INTEGER PRIMARY KEY, path TEXT NOT NULL UNIQUE, file_name TEXT NOT NULL,
+            CREATE TABLE IF NOT EXISTS items(id INTEGER PRIMARY KEY AUTOINCREMENT, path TEXT NOT NULL UNIQUE, file_name TEXT NOT NULL,
               title TEXT NOT NULL DEFAULT '', kind INTEGER NOT NULL DEFAULT 0, ocr_status INTEGER NOT NULL DEFAULT 0,
               thumbnail_path TEXT, width INTEGER NOT NULL DEFAULT 0, height INTEGER NOT NULL DEFAULT 0,
               file_size INTEGER NOT NULL DEFAULT 0, notes TEXT NOT NULL DEFAULT '', favorite INTEGER NOT NULL DEFAULT 0,
@@ -39,7 +39,7 @@ public sealed partial class ArchiveCatalog : IDisposable
               engine TEXT NOT NULL, confidence REAL, corrected INTEGER NOT NULL DEFAULT 0, uncertain_json TEXT);
             CREATE TABLE IF NOT EXISTS translations(item_id INTEGER PRIMARY KEY, text TEXT NOT NULL,
               language_name TEXT NOT NULL, source_text TEXT NOT NULL);
-            CREATE TABLE IF NOT EXISTS dates(id INTEGER PRIMARY KEY, item_id INTEGER NOT NULL, value TEXT NOT NULL,
+            CREATE TABLE IF NOT EXISTS dates(id INTEGER PRIMARY KEY AUTOINCREMENT, item_id INTEGER NOT NULL, value TEXT NOT NULL,
               source TEXT NOT NULL, confirmed INTEGER NOT NULL, extracted INTEGER NOT NULL);
             CREATE TABLE IF NOT EXISTS people(id INTEGER PRIMARY KEY, name TEXT NOT NULL UNIQUE COLLATE NOCASE);
             CREATE TABLE IF NOT EXISTS item_people(item_id INTEGER NOT NULL, person_id INTEGER NOT NULL,
@@ -202,12 +202,12 @@ public sealed partial class ArchiveCatalog : IDisposable
             UncertainJson = r.IsDBNull(5) ? null : r.GetString(5),
         }, id).FirstOrDefault();
 
-    /// <summary>A hand correction: engine "user", the recognised RawText kept.</summary>
+    /// <summary>A hand correction: the recognised RawText and its engine kept; engine "user" only where there was no reading.</summary>
     public void SaveCorrectedText(long id, string text) => Write(() =>
     {
         Exec("""
             INSERT INTO transcriptions(item_id, text, raw_text, engine, corrected) VALUES($1, $2, '', 'user', 1)
-            ON CONFLICT(item_id) DO UPDATE SET text = $2, engine = 'user', corrected = 1
+            ON CONFLICT(item_id) DO UPDATE SET text = $2, corrected = 1
             """, id, text);
         Index(id);
     });
@@ -342,8 +342,10 @@ public sealed partial class ArchiveCatalog : IDisposable
 
     // ---- links ----
 
+    /// <summary>Links two scans both ways, first clearing the links that point at either.</summary>
     public void LinkItems(long a, long b) => Write(() =>
     {
+        Exec("UPDATE items SET linked_item_id = NULL WHERE linked_item_id IN ($1, $2)", a, b);
         Exec("UPDATE items SET linked_item_id = $2 WHERE id = $1", a, b);
         Exec("UPDATE items SET linked_item_id = $1 WHERE id = $2", a, b);
     });

@@ -194,6 +194,7 @@ public sealed class ImportPipeline(ArchiveCatalog catalog, OcrService ocr)
             var (text, confidence, engine) = await ocr.RecognizeAsync(item.Path, ct);
             if (catalog.GetTranscription(item.Id) is { Corrected: true }) return OcrStatus.Done;
             catalog.SaveRecognizedText(item.Id, text, engine, confidence);
+            catalog.SaveUncertain(item.Id, null);
             catalog.ReplaceExtractedDates(item.Id, DateExtractor.Extract(text, item.Id));
             return string.IsNullOrWhiteSpace(text) ? OcrStatus.Blank
                 : confidence < ReviewBelow ? OcrStatus.NeedsReview : OcrStatus.Done;
