@@ -120,15 +120,18 @@ public class ImportTests
     public async Task AWatchedFolderAddsNewScansAndFollowsRenames()
     {
         using var d = new TestData();
-        var inbox = Directory.CreateDirectory(Path.Combine(d.Root, "inbox")).FullName;
+        var inbox = Path.GetDirectoryName(Scan(d, "inbox/saved-while-closed.jpg"))!;
         var pipeline = new ImportPipeline(d.Catalog, new OcrService());
         var watcher = new FolderWatcher(d.Catalog, pipeline);
-        watcher.Add(inbox);
         var arrived = new TaskCompletionSource<IReadOnlyList<long>>();
         var updated = new TaskCompletionSource<long>();
         watcher.ItemsArrived += ids => arrived.TrySetResult(ids);
         watcher.ItemUpdated += id => updated.TrySetResult(id);
+        watcher.Add(inbox);
+        var before = (await arrived.Task.WaitAsync(TimeSpan.FromSeconds(10))).Single();
+        Assert.Equal("saved-while-closed.jpg", d.Catalog.GetItem(before)!.FileName);
 
+        arrived = new();
         var file = Scan(d, "inbox/scan1.jpg");
         var id = (await arrived.Task.WaitAsync(TimeSpan.FromSeconds(10))).Single();
         File.Move(file, Path.Combine(inbox, "grandma.jpg"));
@@ -142,23 +145,31 @@ public class ImportTests
     }
 
     [Fact]
-    public async Task MovedScansAreReportedAndRelinkedByNameAndSize()
+    public async Task MovedScansAreRelinkedEachToItsOwnFile_AndAWatchedFolderAboveThemFollows()
     {
         using var d = new TestData();
-        Scan(d, "old/a.jpg");
-        Scan(d, "old/b.jpg");
-        Scan(d, "new/elsewhere/a.jpg", 90, 90);
+        Scan(d, "old/Box B/scan1.jpg");
+        Scan(d, "old/Box A/scan1.jpg");
+        Scan(d, "new/elsewhere/scan1.jpg", 90, 90);
         string old = Path.Combine(d.Root, "old"), moved = Path.Combine(d.Root, "new", "scans");
-        await new ImportPipeline(d.Catalog, new OcrService()).AddAsync([old], default, false);
+        await new ImportPipeline(d.Catalog, new OcrService()).AddAsync([Path.Combine(old, "Box B"), old], default, false);
         Directory.Move(old, moved);
-        File.Delete(Path.Combine(moved, "a.jpg"));
+        File.Delete(Path.Combine(moved, "Box B", "scan1.jpg"));
+        var watcher = new FolderWatcher(d.Catalog, new ImportPipeline(d.Catalog, new OcrService()));
+        watcher.Add(old);
 
         var report = FolderRelinker.FindMissing(d.Catalog);
-        Assert.Equal((2, old), (report.TotalMissing, report.Groups.Single().Folder));
+        Assert.Equal(2, report.TotalMissing);
         var result = FolderRelinker.Relink(d.Catalog, Path.Combine(d.Root, "new"));
         Assert.Equal((1, 1), (result.Relinked, result.StillMissing));
-        Assert.Equal([(old, moved)], result.MappedFolders);
-        Assert.Equal(1, FolderRelinker.FindMissing(d.Catalog).TotalMissing);
+        Assert.Equal([(Path.Combine(old, "Box A"), Path.Combine(moved, "Box A"))], result.MappedFolders);
+        var stillMissing = d.Catalog.GetItem(FolderRelinker.FindMissing(d.Catalog).MissingItemIds.Single())!;
+        Assert.Equal(Path.Combine(old, "Box B", "scan1.jpg"), stillMissing.Path);
+
+        // As MainViewModel hands the mapped folders on: the watched folder above the scans' folders moves too.
+        foreach (var (o, n) in result.MappedFolders) watcher.Repoint(o, n);
+        Assert.Equal([moved], watcher.Folders);
+        watcher.Remove(moved);
     }
 
     [Fact]

@@ -31,26 +31,52 @@ public static class FolderRelinker
         return new(missing.Count, groups, missing.Select(i => i.Id).ToHashSet());
     }
 
-    /// <summary>Looks under the folder for the missing scans, matched by file name and size, and repoints those found.</summary>
+    /// <summary>
+    /// Looks under the folder for the missing scans, matched by file name and size, and repoints those found.
+    /// Among scans of one name and size, each file goes to the scan whose former folders match its own best.
+    /// </summary>
     public static RelinkResult Relink(ArchiveCatalog catalog, string folder, IProgress<string>? report = null)
     {
         var missing = Missing(catalog);
-        var wanted = missing.GroupBy(i => (Name: i.FileName.ToLowerInvariant(), i.FileSize))
-            .ToDictionary(g => g.Key, g => new Queue<ArchiveItem>(g));
-        var found = new List<(long Id, string Path)>();
-        var mapped = new List<(string Old, string New)>();
-        var looked = 0;
+        var wanted = missing.GroupBy(i => (Name: i.FileName.ToLowerInvariant(), i.FileSize)).ToDictionary(g => g.Key, g => g.ToList());
+        var candidates = new Dictionary<(string Name, long FileSize), List<FileInfo>>();
+        int looked = 0, matched = 0;
         foreach (var file in new DirectoryInfo(folder).EnumerateFiles("*", ImportPipeline.Recursive))
         {
-            if (++looked % 500 == 0) report?.Report($"Looked at {looked:N0} files, found {found.Count:N0} of your scans…");
-            if (!wanted.TryGetValue((file.Name.ToLowerInvariant(), file.Length), out var items) || items.Count == 0
-                || catalog.HasPath(file.FullName)) continue;
-            var item = items.Dequeue();
-            var pair = (Path.GetDirectoryName(item.Path) ?? "", file.DirectoryName ?? "");
-            if (!mapped.Contains(pair)) mapped.Add(pair);
-            found.Add((item.Id, file.FullName));
+            if (++looked % 500 == 0) report?.Report($"Looked at {looked:N0} files, found {matched:N0} of your scans…");
+            var key = (file.Name.ToLowerInvariant(), file.Length);
+            if (!wanted.ContainsKey(key) || catalog.HasPath(file.FullName)) continue;
+            (candidates.TryGetValue(key, out var files) ? files : candidates[key] = []).Add(file);
+            matched++;
+        }
+        var found = new List<(long Id, string Path)>();
+        var mapped = new List<(string Old, string New)>();
+        foreach (var (key, files) in candidates)
+        {
+            var taken = new HashSet<object>();
+            var pairs = from item in wanted[key] from file in files
+                        orderby SharedTail(Path.GetDirectoryName(item.Path) ?? "", file.DirectoryName ?? "") descending
+                        select (item, file);
+            foreach (var (item, file) in pairs)
+            {
+                if (taken.Contains(item) || taken.Contains(file)) continue;
+                taken.UnionWith([item, file]);
+                var pair = (Path.GetDirectoryName(item.Path) ?? "", file.DirectoryName ?? "");
+                if (!mapped.Contains(pair)) mapped.Add(pair);
+                found.Add((item.Id, file.FullName));
+            }
         }
         catalog.RepointItems(found);
         return new(found.Count, missing.Count - found.Count, mapped);
+    }
+
+    /// <summary>How many folder names, from the last one up, two folders share.</summary>
+    private static int SharedTail(string a, string b)
+    {
+        char[] separators = ['\\', '/'];
+        string[] x = a.Split(separators, StringSplitOptions.RemoveEmptyEntries), y = b.Split(separators, StringSplitOptions.RemoveEmptyEntries);
+        var n = 0;
+        while (n < x.Length && n < y.Length && string.Equals(x[^(n + 1)], y[^(n + 1)], StringComparison.OrdinalIgnoreCase)) n++;
+        return n;
     }
 }

@@ -40,14 +40,20 @@ public sealed class FolderWatcher
 
     public void Remove(string folder) => Change(f => f.RemoveAll(x => string.Equals(x, folder, StringComparison.OrdinalIgnoreCase)));
 
-    /// <summary>Follows a move of the scans: a watched folder at or under the old folder moves to the new one.</summary>
+    /// <summary>
+    /// Follows a move of the scans: a watched folder at or under the old folder moves to the new one, and
+    /// a watched folder W above it (old = W/tail) moves to N where new = N/tail.
+    /// </summary>
     public void Repoint(string oldFolder, string newFolder) => Change(f =>
     {
+        static bool Inside(string relative) => !relative.StartsWith("..") && !Path.IsPathRooted(relative);
         for (var i = 0; i < f.Count; i++)
         {
-            var relative = Path.GetRelativePath(oldFolder, f[i]);
-            if (relative == "." || !relative.StartsWith("..") && !Path.IsPathRooted(relative))
+            string relative = Path.GetRelativePath(oldFolder, f[i]), tail = Path.GetRelativePath(f[i], oldFolder);
+            if (relative == "." || Inside(relative))
                 f[i] = Path.GetFullPath(Path.Combine(newFolder, relative));
+            else if (Inside(tail) && newFolder.EndsWith(Path.DirectorySeparatorChar + tail, StringComparison.OrdinalIgnoreCase))
+                f[i] = newFolder[..^(tail.Length + 1)];
         }
     });
 
@@ -61,7 +67,7 @@ public sealed class FolderWatcher
         RefreshWatchers();
     }
 
-    /// <summary>Watches anew each listed folder that exists, as after a drive came back.</summary>
+    /// <summary>Watches anew each listed folder that exists, as after a drive came back, and adds the scans saved meanwhile.</summary>
     public void RefreshWatchers()
     {
         lock (_watchers)
@@ -77,6 +83,7 @@ public sealed class FolderWatcher
                 w.Renamed += (_, e) => Renamed(e.OldFullPath, e.FullPath);
                 w.EnableRaisingEvents = true;
                 _watchers.Add(w);
+                _ = ArriveAsync(folder, walk: true);
             }
             LastError = unreachable.Count == 0 ? null : "Can't reach " + string.Join(", ", unreachable);
         }
@@ -94,13 +101,13 @@ public sealed class FolderWatcher
         catch (Exception ex) { LastError = ex.Message; }
     }
 
-    /// <summary>Adds a new scan once the scanner has finished writing it.</summary>
-    private async Task ArriveAsync(string path)
+    /// <summary>Adds a new scan once the scanner has finished writing it, or the new scans in a folder.</summary>
+    private async Task ArriveAsync(string path, bool walk = false)
     {
         try
         {
-            if (!ImportPipeline.IsImage(path)) return;
-            for (var tries = 0; tries < 20 && !CanOpen(path); tries++) await Task.Delay(250);
+            if (!walk && !ImportPipeline.IsImage(path)) return;
+            for (var tries = 0; !walk && tries < 20 && !CanOpen(path); tries++) await Task.Delay(250);
             var ids = await _pipeline.AddAsync([path], CancellationToken.None, true);
             if (ids.Count > 0) ItemsArrived?.Invoke(ids);
         }
