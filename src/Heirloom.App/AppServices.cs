@@ -28,6 +28,9 @@ public static class AppServices
     /// <summary>New scans arrived in a watched folder.</summary>
     public static event Action<IReadOnlyList<long>>? ItemsArrived;
 
+    /// <summary>The reader's download ended, done or not.</summary>
+    public static event Action? DownloadEnded;
+
     /// <summary>The handwriting reader's download while it runs.</summary>
     public static ModelDownloadJob? ActiveDownload { get; private set; }
 
@@ -35,14 +38,15 @@ public static class AppServices
     {
         Watcher.ItemUpdated += id => ItemUpdated?.Invoke(id);
         Watcher.ItemsArrived += ids => ItemsArrived?.Invoke(ids);
-        // Scans still waiting for text from the last session.
+        // Scans still waiting for text from the last session, and handwriting batches left unfinished.
         Pipeline.EnqueuePending();
+        foreach (var batch in HandwritingBatchJob.TakeUnfinished()) EnqueueHandwriting(batch.Ids, batch.Replace);
     }
 
-    /// <summary>Asks before the reader's download and starts it; true when one is running.</summary>
+    /// <summary>Asks before the reader's download and starts it; true when one is running or the reader is installed.</summary>
     public static bool OfferHandwritingDownload()
     {
-        if (ActiveDownload is not null) return true;
+        if (ActiveDownload is not null || Handwriting.IsAvailable) return true;
         if (MessageBox.Show(
                 "Reading handwriting needs a one-time download of about 3.1 GB: the reader and its AI model, which then " +
                 "run on this PC alone. Download it now?", "Heirloom", MessageBoxButton.YesNo, MessageBoxImage.Question)
@@ -51,7 +55,9 @@ public static class AppServices
         var job = ActiveDownload = new ModelDownloadJob(Handwriting);
         job.PropertyChanged += (_, _) =>
         {
-            if (!job.IsActive && ReferenceEquals(ActiveDownload, job)) ActiveDownload = null;
+            if (job.IsActive || !ReferenceEquals(ActiveDownload, job)) return;
+            ActiveDownload = null;
+            DownloadEnded?.Invoke();
         };
         Jobs.Enqueue(job);
         return true;
@@ -61,6 +67,7 @@ public static class AppServices
     public static HandwritingBatchJob EnqueueHandwriting(IReadOnlyList<long> ids, bool replace = false)
     {
         var job = new HandwritingBatchJob(Catalog, Handwriting, ids, replace);
+        job.ItemSaved += id => ItemUpdated?.Invoke(id);
         Jobs.Enqueue(job);
         return job;
     }

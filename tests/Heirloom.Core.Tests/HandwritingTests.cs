@@ -70,8 +70,16 @@ public sealed class HandwritingTests
         d.Catalog.SaveCorrectedText(a, "Lieber Hans, by hand");
 
         var job = new HandwritingBatchJob(d.Catalog, engine, [a, b], false);
+        // A fresh start finds what an unfinished batch has still to read; each saved scan is announced and trimmed.
+        var unfinished = Assert.Single(HandwritingBatchJob.TakeUnfinished());
+        Assert.Equal([a, b], unfinished.Ids);
+        Assert.False(unfinished.Replace);
+        var saved = new List<string>();
+        job.ItemSaved += id => saved.Add($"{id} saved, left: {string.Join(",", Assert.Single(HandwritingBatchJob.TakeUnfinished()).Ids)}");
         await Run(job);
         Assert.Equal((JobState.Finished, 2L), (job.State, job.Done));
+        Assert.Equal([$"{a} saved, left: {b}", $"{b} saved, left: "], saved);
+        Assert.Empty(HandwritingBatchJob.TakeUnfinished());
         var (ta, tb) = (d.Catalog.GetTranscription(a)!, d.Catalog.GetTranscription(b)!);
         Assert.Equal(("Lieber Hans, by hand", true), (ta.Text, ta.Corrected));
         Assert.Contains("Hanz", ta.UncertainJson);
@@ -183,10 +191,13 @@ public sealed class HandwritingTests
         });
 
         var engine = new HandwritingEngine();
+        await engine.LocateAsync();
         engine.Settings.DownloadUrl = address;
         var job = new ModelDownloadJob(engine);
         await Run(job);
         Assert.Equal((JobState.Finished, 1.0), (job.State, job.Fraction));
+        // A failed search before the download doesn't outlast it.
+        Assert.Equal("Ready to read handwriting.", engine.Status);
         Assert.True(new HandwritingEngine().IsAvailable);
         Assert.Single(engine.AvailableDevices);
         var installed = ModelDownloadJob.ReadInstalled()!;

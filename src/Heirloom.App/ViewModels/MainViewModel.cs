@@ -203,6 +203,12 @@ public partial class MainViewModel : ObservableObject
         Settings = new SettingsViewModel(this);
         Jobs = new JobsViewModel();
         Ask = new AskViewModel(this);
+        // When the reader's download ends, Ask (and Settings, when it is showing) look at the reader again.
+        AppServices.DownloadEnded += () => System.Windows.Application.Current?.Dispatcher.BeginInvoke(new System.Action(() =>
+        {
+            Ask.Refresh();
+            if (Page == NavPage.Settings) Settings.Reload();
+        }));
 
         // Application.Current can be null during shutdown. The null-conditional call drops the
         // update notice then instead of throwing.

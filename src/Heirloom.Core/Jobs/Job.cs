@@ -30,8 +30,15 @@ public abstract class Job : INotifyPropertyChanged
     public JobState State
     {
         get => _state;
-        private set { if (Set(ref _state, value)) PropertyChanged?.Invoke(this, new(nameof(IsActive))); }
+        private set
+        {
+            if (!Set(ref _state, value)) return;
+            PropertyChanged?.Invoke(this, new(nameof(IsActive)));
+            OnStateChanged();
+        }
     }
+
+    protected virtual void OnStateChanged() { }
 
     public bool IsActive => State is JobState.Waiting or JobState.Running or JobState.Paused;
     public bool PauseRequested { get => _pauseRequested; private set => Set(ref _pauseRequested, value); }

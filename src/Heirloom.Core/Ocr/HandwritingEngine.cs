@@ -34,9 +34,10 @@ public sealed partial class HandwritingEngine
 
     public bool Locating { get; private set; }
 
+    /// <summary>Follows IsAvailable; a stored message, such as where the reader was found, shows only while it is ready.</summary>
     public string Status
     {
-        get => _status ?? (IsAvailable ? "Ready to read handwriting." : "The handwriting reader isn't set up yet.");
+        get => IsAvailable ? _status ?? "Ready to read handwriting." : "The handwriting reader isn't set up yet.";
         private set => _status = value;
     }
 
@@ -105,7 +106,7 @@ public sealed partial class HandwritingEngine
                 (Settings.MmprojPath, "its mmproj file (.gguf)"),
             }.Where(p => !File.Exists(p.Item1)).Select(p => p.Item2).ToList();
             LastError = missing.Count == 0 ? null : $"Not found in {folder}: {string.Join(", ", missing)}.";
-            Status = missing.Count == 0 ? $"Found the handwriting reader in {folder}." : "The handwriting reader isn't set up yet.";
+            if (missing.Count == 0) Status = $"Found the handwriting reader in {folder}.";
         }
         finally { Locating = false; }
     }
