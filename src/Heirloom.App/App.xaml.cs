@@ -31,7 +31,7 @@ public partial class App : Application
             try { Process.GetProcessById(id).WaitForExit(15000); } catch (ArgumentException) { }
         PreviousCrashReport = CrashReporter.TakePrevious();
         // Before the catalog opens: AppServices opens it on first use.
-        StartupNotice = BackupService.FinishPendingRestore();
+        StartupNotice = BackupService.FinishPendingRestore(Version);
         MainWindow = new MainWindow();
         MainWindow.Show();
         _ = UpdateService.CheckAsync();

@@ -55,17 +55,22 @@ public class BackupTests
         var backup = BackupService.Create(d.Catalog, Path.Combine(d.Root, "b.heirloom-backup"), "1", true, null);
         d.AddItem("later.jpg");
         File.Delete(thumb);
-        Assert.Null(BackupService.FinishPendingRestore());
+        Put(d, "watched-folders.json");
+        Assert.Null(BackupService.FinishPendingRestore("1"));
 
         BackupService.StageRestore(backup.Path);
         d.Catalog.Dispose();
 
-        Assert.Equal($"Restored the backup from {backup.Created:MMMM d, yyyy}: 1 scan.", BackupService.FinishPendingRestore());
+        Assert.Equal($"Restored the backup from {backup.Created:MMMM d, yyyy}: 1 scan.", BackupService.FinishPendingRestore("1"));
         Assert.False(BackupService.RestorePending);
         Assert.True(File.Exists(thumb));
         using var restored = new ArchiveCatalog();
         Assert.Equal("kept.jpg", Assert.Single(restored.AllItems()).FileName);
-        Assert.Single(Directory.GetFiles(BackupService.BackupDir, "before-restore-*.db"));
+        // The state before the restore is kept as a backup that Restore takes, watched folders included.
+        var kept = Assert.Single(Directory.GetFiles(BackupService.BackupDir, "before-restore-*"));
+        Assert.Equal(2, BackupService.Inspect(kept)!.Items);
+        using var zip = ZipFile.OpenRead(kept);
+        Assert.NotNull(zip.GetEntry("watched-folders.json"));
     }
 
     [Fact]

@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Text.Json;
+using Heirloom.Core.Backup;
 using Heirloom.Core.Catalog;
 using Heirloom.Core.Diagnostics;
 using Heirloom.Core.Import;
@@ -195,7 +196,7 @@ public class CatalogTests
         {
             () => d.AddItem("b.jpg"), () => d.Catalog.SaveCorrectedText(id, "x"), () => d.Catalog.EnsurePerson("Anna"),
             () => d.Catalog.AddDate(id, "1931", "1931", true), () => d.Catalog.RemoveItems([id]), d.Catalog.RebuildIndex,
-            LicenseAccess.RequireWrite,
+            LicenseAccess.RequireWrite, () => BackupService.StageRestore(Path.Combine(d.Root, "b.heirloom-backup")),
         };
         foreach (var write in writes)
             Assert.Contains("remain available", Assert.Throws<LicenseException>(write).Message);

@@ -1,6 +1,7 @@
 using System.IO.Compression;
 using System.Text.Json;
 using Heirloom.Core.Catalog;
+using Heirloom.Core.Licensing;
 using Microsoft.Data.Sqlite;
 
 namespace Heirloom.Core.Backup;
@@ -82,14 +83,19 @@ public static class BackupService
         }
     }
 
-    /// <summary>Copies the backup into DataRoot, to be restored at the next start.</summary>
-    public static void StageRestore(string path) => File.Copy(path, StagedPath, true);
+    /// <summary>Copies the backup into DataRoot, to be restored at the next start; refused while the archive is read-only.</summary>
+    public static void StageRestore(string path)
+    {
+        LicenseAccess.RequireWrite();
+        File.Copy(path, StagedPath, true);
+    }
 
     /// <summary>
-    /// At start, before the catalog opens: keeps the current catalog in the backups folder as
-    /// "before-restore-…", unpacks the staged backup and returns the notice to show; null when none was staged.
+    /// At start, before the catalog opens: keeps the current catalog and watched folders in the backups folder
+    /// as the backup "before-restore-…", unpacks the staged backup and returns the notice to show; null when
+    /// none was staged.
     /// </summary>
-    public static string? FinishPendingRestore()
+    public static string? FinishPendingRestore(string appVersion)
     {
         if (!File.Exists(StagedPath)) return null;
         if (Inspect(StagedPath) is not { } info)
@@ -99,10 +105,10 @@ public static class BackupService
         }
         var root = HeirloomPaths.DataRoot;
         var current = Path.Combine(root, CatalogEntry);
-        Directory.CreateDirectory(BackupDir);
-        var kept = Path.Combine(BackupDir, $"before-restore-{DateTime.Now:yyyy-MM-dd-HHmmss}.db");
-        foreach (var suffix in new[] { "", "-wal", "-shm" })
-            if (File.Exists(current + suffix)) File.Move(current + suffix, kept + suffix);
+        if (File.Exists(current))
+            using (var catalog = new ArchiveCatalog(current))
+                Create(catalog, Path.Combine(BackupDir, $"before-restore-{DateTime.Now:yyyy-MM-dd-HHmmss}{Extension}"), appVersion, false, null);
+        foreach (var suffix in new[] { "", "-wal", "-shm" }) File.Delete(current + suffix);
         using (var zip = ZipFile.OpenRead(StagedPath))
         {
             foreach (var entry in zip.Entries)
