@@ -101,6 +101,8 @@ public sealed class HandwritingTests
         await Run(job);
         Assert.Equal(JobState.Failed, job.State);
         Assert.Contains("gemma-3.gguf", job.Error);
+        // A failed batch isn't queued again at the next start.
+        Assert.Empty(HandwritingBatchJob.TakeUnfinished());
     }
 
     private sealed class GateJob(string title) : Job(title)

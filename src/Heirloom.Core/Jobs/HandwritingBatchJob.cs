@@ -10,8 +10,8 @@ namespace Heirloom.Core.Jobs;
 /// Reads handwriting on scans one after another and saves each text with engine "handwriting-gemma" and
 /// its words read two ways. A hand-corrected text is kept unless replace is asked: then only its words to
 /// check are updated. A scan whose file is gone is passed over and named in Error. The scans still to read
-/// are kept in DataRoot/handwriting-batches.json until the batch finishes or is cancelled, so the next start
-/// can queue them again.
+/// are kept in DataRoot/handwriting-batches.json until the batch ends (finished, failed or cancelled), so the
+/// next start can queue them again.
 /// </summary>
 public sealed class HandwritingBatchJob(ArchiveCatalog catalog, HandwritingEngine engine, IReadOnlyList<long> ids, bool replace)
     : Job(ids.Count == 1 ? "Reading handwriting" : $"Reading handwriting on {ids.Count} scans")
@@ -53,7 +53,7 @@ public sealed class HandwritingBatchJob(ArchiveCatalog catalog, HandwritingEngin
 
     protected override void OnStateChanged()
     {
-        if (State is JobState.Finished or JobState.Cancelled) Keep(_key, null);
+        if (!IsActive) Keep(_key, null);
     }
 
     protected override async Task RunAsync(CancellationToken ct)
