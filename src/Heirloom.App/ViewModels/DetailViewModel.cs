@@ -438,11 +438,10 @@ public partial class DetailViewModel : ObservableObject
                     break;
                 case Heirloom.Core.Jobs.JobState.Finished:
                     // A job can reach Finished and still carry an error, so the error decides
-                    // whether the run counts as failed.
+                    // whether the run counts as failed; FinishHandwriting names the new reading's
+                    // uncertain words once it has reloaded them.
                     FinishHandwriting(job.Error is null
-                        ? (Uncertain.Count == 0
-                            ? "Done. Read it through and fix anything that looks off."
-                            : "Done. Words read two different ways are listed below the text.")
+                        ? "Done. Read it through and fix anything that looks off."
                         : "Couldn't read this scan: " + job.Error, job.Error is not null);
                     break;
                 case Heirloom.Core.Jobs.JobState.Failed:

@@ -105,6 +105,7 @@ namespace Heirloom.App.ViewModels
             // model again.
             if (_refreshingDevices || string.IsNullOrEmpty(value)) return;
             var engine = AppServices.Handwriting;
+            var layers = engine.Settings.GpuLayers;
 
             string device;
             // The picker entries are matched by prefix, so the "Auto" and "CPU only" entries map
@@ -128,9 +129,9 @@ namespace Heirloom.App.ViewModels
                 engine.Settings.GpuLayers = 99;
             }
 
-            // Only a real change is saved and triggers a handwriting refresh, so reselecting the
-            // current device does nothing.
-            if (engine.Settings.Device != device)
+            // Only a real change of device or GPU layers is saved and triggers a handwriting
+            // refresh, so reselecting the current device does nothing.
+            if (engine.Settings.Device != device || engine.Settings.GpuLayers != layers)
             {
                 engine.Settings.Device = device;
                 engine.Settings.Save();
