@@ -87,7 +87,7 @@ public partial class LibraryViewModel : ObservableObject
     /// </summary>
     public void ApplyMissingSet(IReadOnlySet<long> missingIds)
     {
-        foreach (var (id, model) in _byId) model.IsMissing = missingIds.Contains(id);
+        foreach (var (id, card) in _byId) card.IsMissing = missingIds.Contains(id);
     }
 
     [RelayCommand]

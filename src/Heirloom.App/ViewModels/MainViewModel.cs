@@ -309,13 +309,13 @@ public partial class MainViewModel : ObservableObject
     [RelayCommand]
     public void MakeBook()
     {
-        var (pageRecords, defaultTitle) = Library.BookCandidates();
-        if (pageRecords.Count == 0)
+        var (items, description) = Library.BookCandidates();
+        if (items.Count == 0)
         {
             Notice = "Add some scans first, then make a book from them.";
             return;
         }
-        var win = new KeepsakeWindow(pageRecords, defaultTitle)
+        var win = new KeepsakeWindow(items, description)
         {
             Owner = System.Windows.Application.Current.MainWindow,
         };

@@ -53,7 +53,7 @@ namespace Heirloom.App.ViewModels
             {
                 await AppServices.License.DeactivateAsync();
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 MessageBox.Show("Could not deactivate. Check your connection and try again.",
                     "Kindred Ink");
